@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+using System.IO;
+using System.Drawing.Imaging;
+
+namespace PdfPrint {
+    /// <summary>
+    /// Pages stays -1 until the page count is known.
+    /// </summary>
+    class Job { public string Path; public JobState State; public ListViewItem Item; public int Pages = -1; public string Note = ""; }
+}
