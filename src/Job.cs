@@ -3,6 +3,8 @@ using System.IO;
 using System.Drawing.Imaging;
 
 namespace PdfPrint {
+    enum JobState { Wait, Running, Done, Failed, Stopped }
+
     /// <summary>
     /// Pages stays -1 until the page count is known.
     /// </summary>

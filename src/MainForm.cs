@@ -388,8 +388,10 @@ namespace PdfPrint {
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Padding = new Padding(10, 4, 10, 6), Margin = new Padding(0, 0, 0, 8),
             };
+            // Docked to the top rather than filling, so the group's preferred height follows the
+            // flow's height under Mono too.
             var flow = new FlowLayoutPanel {
-                Dock = DockStyle.Fill, AutoSize = true,
+                Dock = DockStyle.Top, AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true,
             };
             g.Controls.Add(flow);
@@ -473,6 +475,17 @@ namespace PdfPrint {
         }
 
         // 설정
+        // 저장된 설정을 칸에 넣는다. 넣는 동안은 다시 저장하지 않는다 (프린터·용지는 목록을 받은 뒤)
+        void LoadSettingsToUi() {
+            loading = true;
+            numCopies.Value = Math.Max(1, Math.Min(99, settings.Copies));
+            chkCollate.Checked = settings.Collate;
+            rbColor[settings.Gray ? 1 : 0].Checked = true;
+            rbDuplex[(int)settings.Duplex].Checked = true;
+            rbSize[settings.Fit ? 0 : 1].Checked = true;
+            loading = false;
+        }
+
         void UiToSettings() {
             var p = cboPrinter.SelectedItem as PrinterItem;
             if (p != null) settings.Printer = p.Name;

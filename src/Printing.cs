@@ -386,6 +386,7 @@ namespace PdfPrint
             var g = e.Graphics;
             g.PageUnit = GraphicsUnit.Display;
             var region = g.VisibleClipBounds;
+            if (region.Width <= 0 || region.Height <= 0) region = e.PageBounds;  // Mono: 인쇄 페이지의 클립이 비어 있다
             // The PDF page size is in 1/96 inch and Display units are 1/100 inch. Example: 816
             // wide becomes 850 (8.5 in).
             float pw = (float)(page.Size.Width / 96.0 * 100), ph = (float)(page.Size.Height / 96.0 * 100);
