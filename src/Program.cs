@@ -64,13 +64,16 @@ namespace PdfPrint
         {
             try
             {
+                var server = new NamedPipeServerStream(pipe, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
                 while (!form.IsDisposed)
-                    using (var server = new NamedPipeServerStream(pipe, PipeDirection.In))
-                    {
-                        server.WaitForConnection();
-                        using (var r = new StreamReader(server, Encoding.UTF8))
-                            for (string line; (line = r.ReadLine()) != null;) form.Add(line);
-                    }
+                {
+                    server.WaitForConnection();
+                    // 다음 자리를 먼저 열어 두어야 그사이에 온 연결을 잃지 않습니다
+                    var next = new NamedPipeServerStream(pipe, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
+                    using (var r = new StreamReader(server, Encoding.UTF8))
+                        for (string line; (line = r.ReadLine()) != null;) form.Add(line);
+                    server = next;
+                }
             }
             catch (IOException) { }
         }

@@ -4,9 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -19,16 +17,13 @@ namespace PdfPrint
     class ReportForm : Form
     {
         const int TimeoutSec = 60;
-        const long FileMax = 20L * 1024 * 1024;   // 첨부는 20MB까지
 
         readonly Settings settings;
         readonly List<string> errors;
-        readonly CancellationTokenSource cts = new CancellationTokenSource();
         string attachPath;
 
         TextBox txtMessage, txtEmail, txtErrors;
         Label fileLabel;
-        LinkLabel lnkRemove;
         Button btnAttach, btnSend, btnClose;
 
         public ReportForm(Settings settings, IEnumerable<string> errors)
@@ -88,17 +83,16 @@ namespace PdfPrint
                 Margin = new Padding(0, 0, 0, 10),
             };
 
-            // 첨부 파일: [파일 첨부…] 이름 ……… 빼기
+            // 첨부 파일: [파일 첨부…] 이름
             var fileRow = new TableLayoutPanel
             {
                 AutoSize = true,
-                ColumnCount = 3,
+                ColumnCount = 2,
                 Dock = DockStyle.Fill,
                 Margin = new Padding(0, 0, 0, 6),
             };
             fileRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             fileRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            fileRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             btnAttach = new Button
             {
                 Text = "파일 첨부…",
@@ -115,11 +109,8 @@ namespace PdfPrint
                 TextAlign = ContentAlignment.MiddleLeft,
                 Margin = new Padding(0),
             };
-            lnkRemove = new LinkLabel { Text = "빼기", AutoSize = true, Anchor = AnchorStyles.Right, Visible = false, Margin = new Padding(6, 0, 0, 0) };
-            lnkRemove.LinkClicked += (s, e) => SetFile(null);
             fileRow.Controls.Add(btnAttach, 0, 0);
             fileRow.Controls.Add(fileLabel, 1, 0);
-            fileRow.Controls.Add(lnkRemove, 2, 0);
             SetFile(null);
 
             var note = new Label
@@ -187,17 +178,7 @@ namespace PdfPrint
                 Filter = "PDF 파일 (*.pdf)|*.pdf|모든 파일 (*.*)|*.*",
             })
             {
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                long size;
-                try { size = new FileInfo(dlg.FileName).Length; }
-                catch (Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-                if (size > FileMax)
-                {
-                    MessageBox.Show(this, string.Format("파일이 너무 큽니다. {0}MB까지 보낼 수 있습니다.", FileMax / 1024 / 1024),
-                        Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                SetFile(dlg.FileName);
+                if (dlg.ShowDialog(this) == DialogResult.OK) SetFile(dlg.FileName);
             }
         }
 
@@ -206,7 +187,6 @@ namespace PdfPrint
             attachPath = path;
             fileLabel.Text = path == null ? "첨부 파일 없음 (선택)" : Path.GetFileName(path);
             fileLabel.ForeColor = path == null ? AppInfo.Dim : ForeColor;
-            lnkRemove.Visible = path != null;
         }
 
         async void Send()
@@ -219,19 +199,12 @@ namespace PdfPrint
                 return;
             }
             string email = txtEmail.Text.Trim();
-            if (email.Length > 0 && (email.IndexOf('@') <= 0 || email.Contains(" ")))
-            {
-                MessageBox.Show(this, "이메일 주소를 확인해 주세요.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                txtEmail.Focus();
-                return;
-            }
 
             // Settings are read here, on the UI thread. Printer lookups can be slow, so they run
             // in the background with the post.
             string printer = settings.Printer, paper = settings.Paper, summary = settings.Summary();
             string errorText = string.Join(Environment.NewLine, errors);
             string file = attachPath;
-            CancellationToken ct = cts.Token;
 
             btnSend.Enabled = false;
             btnSend.Text = "보내는 중…";
@@ -239,10 +212,10 @@ namespace PdfPrint
             string why;
             try
             {
-                why = await Task.Run(() => PostAsync(message, email, errorText, printer, paper, summary, file, ct));
+                why = await Task.Run(() => PostAsync(message, email, errorText, printer, paper, summary, file));
             }
             catch (Exception ex) { why = ex.Message; }
-            if (IsDisposed || ct.IsCancellationRequested) return;
+            if (IsDisposed) return;
             UseWaitCursor = false;
             btnSend.Text = "보내기";
             btnSend.Enabled = true;
@@ -262,91 +235,43 @@ namespace PdfPrint
 
         // 보냈으면 null, 못 보냈으면 그 까닭
         static async Task<string> PostAsync(string message, string email, string errorText, string printer,
-            string paper, string summary, string file, CancellationToken ct)
+            string paper, string summary, string file)
         {
             string url = Environment.GetEnvironmentVariable("IZ_REPORT_URL");
             if (string.IsNullOrWhiteSpace(url)) url = AppInfo.ReportUrlDefault;
 
-            // 프린터: 설정 이름, 실제로 쓰는 프린터가 다르면 → 뒤에
-            string printerText, paperText;
-            try
-            {
-                string used = Printing.Resolve(printer);
-                string shown = Printing.PrinterText(printer);
-                printerText = shown == used ? shown : shown + " → " + used;
-                paperText = Printing.PaperUsed(used, paper);
-            }
-            catch (Exception ex)
-            {
-                printerText = printer + " (" + ex.Message + ")";
-                paperText = paper;
-            }
-
-            byte[] data = null;
-            if (file != null)
-            {
-                try { data = File.ReadAllBytes(file); }
-                catch (Exception ex) { return "첨부 파일을 읽을 수 없습니다: " + Printing.ErrorText(ex); }
-            }
+            string printerText = Printing.PrinterText(printer);
+            string paperText = Printing.PaperUsed(Printing.Resolve(printer), paper);
 
             try
             {
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(TimeoutSec) })
                 using (var form = new MultipartFormDataContent())
                 {
-                    http.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.Id + "/" + AppInfo.Version);
                     void Add(string name, string value) => form.Add(new StringContent(value ?? "", Encoding.UTF8), name);
                     Add("message", message);
                     Add("email", email);
                     Add("errors", errorText);
                     Add("version", AppInfo.Version);
-                    Add("os", Environment.OSVersion + (Environment.Is64BitOperatingSystem ? " (64-bit)" : " (32-bit)"));
+                    Add("os", Environment.OSVersion.ToString());
                     Add("printer", printerText);
                     Add("paper", paperText);
                     Add("settings", summary);
-                    if (data != null)
-                    {
-                        var part = new ByteArrayContent(data);
-                        part.Headers.ContentType = new MediaTypeHeaderValue(
-                            file.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? "application/pdf" : "application/octet-stream");
-                        form.Add(part, "file", Path.GetFileName(file));
-                    }
-                    using (var res = await http.PostAsync(url, form, ct).ConfigureAwait(false))
+                    if (file != null)
+                        form.Add(new ByteArrayContent(File.ReadAllBytes(file)), "file", Path.GetFileName(file));
+                    using (var res = await http.PostAsync(url, form).ConfigureAwait(false))
                     {
                         if (res.IsSuccessStatusCode) return null;
                         return string.Format("서버 응답: {0} {1}", (int)res.StatusCode, res.ReasonPhrase);
                     }
                 }
             }
-            catch (TaskCanceledException) when (!ct.IsCancellationRequested)
-            {
-                // HttpClient reports its own timeout as a cancel.
-                return "서버가 응답하지 않습니다. (" + TimeoutSec + "초)";
-            }
-            catch (HttpRequestException ex)
+            catch (Exception ex)
             {
                 // 가장 안쪽 오류가 까닭을 가장 잘 말한다 (예: 원격 서버에 연결할 수 없습니다)
-                Exception inner = ex;
-                while (inner.InnerException != null) inner = inner.InnerException;
-                return "서버에 연결할 수 없습니다. 인터넷 연결을 확인해 주세요.\n(" + inner.Message + ")";
-            }
-            catch (Exception ex) when (!ct.IsCancellationRequested)
-            {
+                while (ex.InnerException != null) ex = ex.InnerException;
                 return ex.Message;
             }
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            // Closing while sending drops the post; nothing is shown afterwards.
-            cts.Cancel();
-            base.OnFormClosed(e);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) cts.Dispose();
-            base.Dispose(disposing);
         }
     }
 }

@@ -54,26 +54,6 @@ namespace PdfPrint.Tests
             }
         }
 
-        /// <summary>Runs a call that shows message boxes; closes each and returns their texts.</summary>
-        public static List<string> Dialogs(Action call)
-        {
-            var texts = new List<string>();
-            var t = new System.Windows.Forms.Timer { Interval = 200 };
-            t.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
-                {
-                    texts.Add(f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f)).FirstOrDefault(v => v != f.Text) ?? f.Text);
-                    f.Close();
-                }
-            };
-            t.Start();
-            try { call(); }
-            finally { t.Stop(); t.Dispose(); }
-            return texts;
-        }
-
         public static T Get<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
@@ -82,6 +62,61 @@ namespace PdfPrint.Tests
 
         public static object Call(object o, string name, params object[] args) =>
             o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
+    }
+
+    /// <summary>While it lives, closes each message box (keeping its text) and hands each report window to OnReport.</summary>
+    class Dialogs : IDisposable
+    {
+        public readonly List<string> Texts = new List<string>();
+        public Action<ReportForm> OnReport;
+        readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+        readonly HashSet<Form> seen = new HashSet<Form>();
+
+        public Dialogs()
+        {
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.GetType().Name.Contains("MessageBox"))
+                    {
+                        Texts.Add(f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f)).First(v => v != f.Text));
+                        f.Close();
+                    }
+                    else if (f is ReportForm r && seen.Add(r)) OnReport?.Invoke(r);
+            };
+            timer.Start();
+        }
+
+        public void Dispose() => timer.Dispose();
+    }
+
+    /// <summary>The stand-in update and report server (stubs/server.py) on a free port of this machine.</summary>
+    class StubServer : IDisposable
+    {
+        public readonly string Www, Reports, Url;
+        readonly Process proc;
+
+        public StubServer(Scratch s)
+        {
+            Www = s.Sub("www");
+            Reports = s.Sub("reports");
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Url = "http://127.0.0.1:" + port + "/";
+            string dir = Path.GetDirectoryName(typeof(StubServer).Assembly.Location);
+            while (!File.Exists(Path.Combine(dir, "stubs", "server.py"))) dir = Path.GetDirectoryName(dir);
+            proc = Process.Start(new ProcessStartInfo("python3",
+                $"\"{Path.Combine(dir, "stubs", "server.py")}\" --port {port} --www \"{Www}\" --reports \"{Reports}\"")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            proc.StandardOutput.ReadLine();   // "serving …"
+        }
+
+        public void Serve(string version) => File.WriteAllText(Path.Combine(Www, "version.json"), "{\"version\":\"" + version + "\"}");
+
+        public void Dispose() { if (!proc.HasExited) proc.Kill(); }
     }
 
     /// <summary>Test PDFs: page n is filled with colour n (red, green, blue, …) so printed pages can be told apart.</summary>
@@ -162,6 +197,7 @@ namespace PdfPrint.Tests
             Environment.SetEnvironmentVariable("IZ_UPDATE_URL", "");
             Environment.SetEnvironmentVariable("IZ_PRINT_DIR", null);
             Environment.SetEnvironmentVariable("IZ_SHOT", null);
+            Environment.SetEnvironmentVariable("IZ_REPORT_URL", null);
         }
 
         public string Sub(string name) { string d = Path.Combine(Dir, name); Directory.CreateDirectory(d); return d; }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -10,6 +11,11 @@ namespace PdfPrint.Tests
     {
         static string[] Rows(MainForm f, int col) =>
             Gui.Get<ListView>(f, "list").Items.Cast<ListViewItem>().Select(i => i.SubItems[col].Text).ToArray();
+
+        static List<string> Catch(System.Action call)
+        {
+            using (var d = new Dialogs()) { call(); return d.Texts; }
+        }
 
         static string Status(MainForm f) => Gui.Get<ToolStripStatusLabel>(f, "status").Text;
 
@@ -61,6 +67,89 @@ namespace PdfPrint.Tests
 
                         Gui.Call(f, "AddFiles", new object[] { new[] { ten } });
                         Assert.Equal(new[] { "출력 완료", "대기" }, Rows(f, 3));
+                    }
+                });
+        }
+
+        [Fact]
+        public void NextPageWalksIntoTheNextFileWhichTheListSelects()
+        {
+            using (var s = new Scratch())
+                Gui.Run(async () =>
+                {
+                    using (var f = await Open(s, Pdf.Make(s.Dir, "2.pdf", 2), Pdf.Make(s.Dir, "10.pdf", 3)))
+                    {
+                        var pv = Gui.Get<PreviewPane>(f, "pv");
+                        await Gui.Until(() => { Gui.Call(pv, "Turn", 1); return pv.CurrentPage == 2; });
+                        await Gui.Until(() => { Gui.Call(pv, "Turn", 1); return pv.Current.EndsWith("10.pdf"); });
+                        Assert.Equal(1, pv.CurrentPage);
+                        Assert.Equal("10.pdf", Gui.Get<ListView>(f, "list").SelectedItems[0].Text);
+                    }
+                });
+        }
+
+        [Fact]
+        public void PrintingAskForFilesAndForAPrinter()
+        {
+            using (var s = new Scratch())
+                Gui.Run(async () =>
+                {
+                    using (var f = await Open(s))
+                    {
+                        Assert.Equal(new[] { "PDF 파일을 넣어 주세요." }, Catch(() => Gui.Call(f, "StartPrint")));
+                        Gui.Call(f, "AddFiles", new object[] { new[] { Pdf.Make(s.Dir, "a.pdf", 1) } });
+                        Gui.Set(f, "printers", new PrinterList());
+                        Assert.Equal(new[] { "설치된 프린터가 없습니다." }, Catch(() => Gui.Call(f, "StartPrint")));
+                        Assert.Equal("대기", Rows(f, 3)[0]);
+                    }
+                });
+        }
+
+        [Fact]
+        public void RegistersAndRemovesTheRightClickVerb()
+        {
+            bool before = ShellMenu.IsRegistered;
+            using (var s = new Scratch())
+                Gui.Run(async () =>
+                {
+                    using (var f = await Open(s))
+                    {
+                        Assert.StartsWith("우클릭 메뉴를 등록했습니다.", Catch(() => Gui.Call(f, "DoRegister", true))[0]);
+                        Assert.Equal(ButtonLook.Good, Gui.Get<RoundButton>(f, "btnReg").Look);
+                        Assert.True(Gui.Get<Button>(f, "btnUnreg").Enabled);
+                        using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
+                                   @"Software\Classes\SystemFileAssociations\.pdf\shell\" + AppInfo.Id + @"\command"))
+                            Assert.Equal("\"" + AppInfo.ExePath + "\" /print \"%1\"", k.GetValue(""));
+
+                        Assert.Equal(new[] { "우클릭 메뉴를 해제했습니다." }, Catch(() => Gui.Call(f, "DoRegister", false)));
+                        Assert.False(ShellMenu.IsRegistered);
+                        Assert.False(Gui.Get<Button>(f, "btnUnreg").Enabled);
+                    }
+                });
+            if (before) ShellMenu.Register();
+        }
+
+        [Fact]
+        public void WritesAndRemovesTheStartMenuShortcutAndReportsAFailure()
+        {
+            using (var s = new Scratch())
+                Gui.Run(async () =>
+                {
+                    using (var f = await Open(s))
+                    {
+                        string dir = Path.Combine(s.Dir, "config", "Microsoft", "Windows", "Start Menu", "Programs", "DraleNex");
+                        Assert.StartsWith("시작 메뉴에 등록했습니다.", Catch(() => Gui.Call(f, "DoStartMenu", true))[0]);
+                        byte[] lnk = File.ReadAllBytes(Path.Combine(dir, "Elderia Print.lnk"));
+                        Assert.Equal(0x4C, lnk[0]);
+                        Assert.Contains(AppInfo.ExePath, System.Text.Encoding.Unicode.GetString(lnk));
+                        Assert.True(Gui.Get<Button>(f, "btnStartUn").Enabled);
+
+                        Assert.Equal(new[] { "시작 메뉴에서 해제했습니다." }, Catch(() => Gui.Call(f, "DoStartMenu", false)));
+                        Assert.False(Directory.Exists(dir));
+
+                        File.WriteAllText(dir, "");   // a file where the folder should be
+                        Assert.StartsWith("시작 메뉴 등록에 실패했습니다.", Catch(() => Gui.Call(f, "DoStartMenu", true))[0]);
+                        Assert.False(StartMenu.IsRegistered);
                     }
                 });
         }
