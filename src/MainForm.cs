@@ -178,7 +178,7 @@ namespace PdfPrint {
             btnClear = Btn("목록 지우기", 96);
             btnClear.Click += (s, e) => ClearList();
             btnHelp = Btn("사용법", 80);
-            btnHelp.Click += (s, e) => Ui.OpenUrl("https://talleto.pages.dev/apps/pdfprint/#howto");
+            btnHelp.Click += (s, e) => Ui.OpenUrl(AppInfo.HowtoUrl);
             tip.SetToolTip(btnHelp, "홈페이지에서 사용법을 봅니다");
             btnReport = Ui.OutlineButton("오류 신고", 88);
             btnReport.Click += (s, e) => OpenReport();

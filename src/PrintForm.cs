@@ -325,7 +325,7 @@ namespace PdfPrint
             btnGet.Margin = new Padding(0);
             btnGet.Click += (s, e) =>
             {
-                Ui.OpenUrl("https://apps.example/pdfprint/");  // 내려받는 곳 = 홈페이지
+                Ui.OpenUrl(AppInfo.PageUrl);  // 내려받는 곳 = 홈페이지
                 Close();
             };
             tip.SetToolTip(btnGet, "홈페이지 내려받기 페이지를 엽니다");

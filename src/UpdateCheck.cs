@@ -69,7 +69,6 @@ namespace PdfPrint
             {
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(TimeoutSec) })
                 {
-                    http.DefaultRequestHeaders.UserAgent.ParseAdd(AppInfo.Id + "/" + AppInfo.Version);
                     string json = await http.GetStringAsync(url).ConfigureAwait(false);
                     var m = VersionRe.Match(json);
                     // A version that does not parse counts as a failed address.

@@ -153,7 +153,7 @@ namespace PdfPrint.Tests
             // Mono writes a print-to-file job as PostScript, whatever its name says
             bool ps = File.ReadAllText(pdf).StartsWith("%!PS");
             var p = Process.Start(new ProcessStartInfo(ps ? "gs" : "pdftoppm",
-                (ps ? "-q -dNOPAUSE -dBATCH -sDEVICE=ppmraw -r8 -sOutputFile=- \"" : "-r 8 -ppm \"") + pdf + "\"")
+                (ps ? "-q -dNOPAUSE -dBATCH -sDEVICE=ppmraw -r8 -sOutputFile=- \"" : "-r 8 \"") + pdf + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             var ms = new MemoryStream();
             p.StandardOutput.BaseStream.CopyTo(ms);

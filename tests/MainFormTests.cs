@@ -153,5 +153,56 @@ namespace PdfPrint.Tests
                     }
                 });
         }
+
+        [Fact]
+        public void PrintsToTheQueueAndTheSameButtonStopsARun()
+        {
+            using (var s = new Scratch())
+                Gui.Run(async () =>
+                {
+                    string queueDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "PDF");
+                    var before = Directory.Exists(queueDir) ? Directory.GetFiles(queueDir) : new string[0];
+                    using (var f = await Open(s, Pdf.Make(s.Dir, "10.pdf", 3)))
+                    {
+                        Gui.Call(f, "StartPrint");
+                        await Gui.Until(() => Status(f).Contains("출력 ·"), 60);
+                        Assert.Equal("출력 완료", Rows(f, 3)[0]);
+                    }
+                    // Mono also hands each print-to-file job to CUPS, so other new files may be there
+                    await Gui.Until(() => Directory.GetFiles(queueDir).Except(before).Any(p => Pdf.Colours(p) == "RGB"), 60);
+
+                    using (var f = await Open(s, Pdf.Make(s.Dir, "a.pdf", 3), Pdf.Make(s.Dir, "b.pdf", 3)))
+                    {
+                        System.Environment.SetEnvironmentVariable("IZ_PRINT_DIR", s.Sub("out"));
+                        Gui.Call(f, "StartPrint");
+                        Gui.Get<RoundButton>(f, "btnGo").PerformClick();
+                        await Gui.Until(() => Status(f).Contains("출력 ·"), 60);
+                        Assert.Contains(" · 멈춤 · ", Status(f));
+                        Assert.Equal("대기", Rows(f, 3)[1]);
+                    }
+                });
+        }
+
+        [Fact]
+        public void RowsAreRemovedByTheCrossDeleteAndClear()
+        {
+            using (var s = new Scratch())
+                Gui.Run(async () =>
+                {
+                    using (var f = await Open(s, Pdf.Make(s.Dir, "a.pdf", 1), Pdf.Make(s.Dir, "b.pdf", 1), Pdf.Make(s.Dir, "c.pdf", 1)))
+                    {
+                        var list = Gui.Get<ListView>(f, "list");
+                        var cross = list.Items[0].SubItems[4].Bounds;
+                        Gui.Call(f, "List_MouseClick", list, new MouseEventArgs(MouseButtons.Left, 1, cross.X + 5, cross.Y + 5, 0));
+                        Assert.Equal(new[] { "b.pdf", "c.pdf" }, Rows(f, 0));
+                        list.Items[1].Selected = true;
+                        Gui.Call(f, "RemoveSelected");
+                        Assert.Equal(new[] { "b.pdf" }, Rows(f, 0));
+                        Gui.Call(f, "ClearList");
+                        Assert.Empty(Rows(f, 0));
+                        Assert.Equal("PDF 0개 · 0쪽", Status(f));
+                    }
+                });
+        }
     }
 }
