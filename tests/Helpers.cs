@@ -19,17 +19,22 @@ namespace PdfPrint.Tests
         static SynchronizationContext Start()
         {
             SynchronizationContext ctx = null;
+            Exception error = null;
             var ready = new ManualResetEventSlim();
             var t = new Thread(() =>
             {
-                ctx = new WindowsFormsSynchronizationContext();
-                SynchronizationContext.SetSynchronizationContext(ctx);
-                ready.Set();
-                Application.Run();
+                try
+                {
+                    ctx = new WindowsFormsSynchronizationContext();
+                    SynchronizationContext.SetSynchronizationContext(ctx);
+                }
+                catch (Exception e) { error = e; }
+                finally { ready.Set(); }
+                if (error == null) Application.Run();
             }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            ready.Wait();
+            if (!ready.Wait(TimeSpan.FromSeconds(60)) || error != null) throw new InvalidOperationException("no UI thread", error);
             return ctx;
         }
 

@@ -141,7 +141,8 @@ namespace PdfPrint.Tests
                         Assert.StartsWith("시작 메뉴에 등록했습니다.", Catch(() => Gui.Call(f, "DoStartMenu", true))[0]);
                         byte[] lnk = File.ReadAllBytes(Path.Combine(dir, "Elderia Print.lnk"));
                         Assert.Equal(0x4C, lnk[0]);
-                        Assert.Contains(AppInfo.ExePath, System.Text.Encoding.Unicode.GetString(lnk));
+                        Assert.Contains(System.BitConverter.ToString(System.Text.Encoding.Unicode.GetBytes(AppInfo.ExePath)),
+                                        System.BitConverter.ToString(lnk));
                         Assert.True(Gui.Get<Button>(f, "btnStartUn").Enabled);
 
                         Assert.Equal(new[] { "시작 메뉴에서 해제했습니다." }, Catch(() => Gui.Call(f, "DoStartMenu", false)));
