@@ -26,7 +26,6 @@ import threading
 import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-MAX_BODY = 64 * 1024 * 1024
 _lock = threading.Lock()
 _count = 0
 
@@ -102,14 +101,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         global _count
-        try:
-            n = int(self.headers.get("Content-Length") or 0)
-        except ValueError:
-            n = -1
-        if n < 0 or n > MAX_BODY:
-            self._send(413, "too large")
-            self._log(413)
-            return
+        n = int(self.headers.get("Content-Length") or 0)
         body = self.rfile.read(n)
         ctype = self.headers.get("Content-Type") or ""
         if not ctype.lower().startswith("multipart/form-data"):
@@ -133,13 +125,6 @@ class Handler(BaseHTTPRequestHandler):
         saved = []
         for field, filename, data in files:
             name = safe_name(filename)
-            if name == "fields.json":
-                name = "_" + name
-            base, ext = os.path.splitext(name)
-            i = 1
-            while os.path.exists(os.path.join(folder, name)):
-                i += 1
-                name = "%s (%d)%s" % (base, i, ext)
             with open(os.path.join(folder, name), "wb") as f:
                 f.write(data)
             saved.append(name)
