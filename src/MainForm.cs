@@ -792,7 +792,10 @@ namespace PdfPrint {
                 btnGo.Enabled = true;
                 if (IsDisposed) return;
             }
+            // Paper refills still in flight are waited for the same way.
+            btnGo.Enabled = false;
             while (paperLoads > 0 && !IsDisposed) await Task.Delay(100);
+            btnGo.Enabled = true;
             UiToSettings();
             settings.Save();
 

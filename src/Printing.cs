@@ -459,7 +459,8 @@ namespace PdfPrint
                     Copy(tile.Data, tile.W, tile.H, data, x, y, w, h, gray);
                 }
             }
-            finally { bmp.UnlockBits(data); }
+            catch { bmp.UnlockBits(data); bmp.Dispose(); throw; }
+            bmp.UnlockBits(data);
             return bmp;
         }
 

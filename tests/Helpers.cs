@@ -203,6 +203,7 @@ namespace PdfPrint.Tests
             Environment.SetEnvironmentVariable("IZ_PRINT_DIR", null);
             Environment.SetEnvironmentVariable("IZ_SHOT", null);
             Environment.SetEnvironmentVariable("IZ_REPORT_URL", null);
+            Environment.SetEnvironmentVariable("IZ_TEST_PRINTER_DELAY", null);
         }
 
         public string Sub(string name) { string d = Path.Combine(Dir, name); Directory.CreateDirectory(d); return d; }

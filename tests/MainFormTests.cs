@@ -48,7 +48,7 @@ namespace PdfPrint.Tests
         }
 
         [Fact]
-        public void PrintsEveryWaitingFileAndAddingAPrintedFileAgainMakesItWait()
+        public void PrintsEveryWaitingFileOnceAndAddingAPrintedFileAgainMakesItWait()
         {
             using (var s = new Scratch())
                 Gui.Run(async () =>
@@ -67,6 +67,18 @@ namespace PdfPrint.Tests
 
                         Gui.Call(f, "AddFiles", new object[] { new[] { ten } });
                         Assert.Equal(new[] { "출력 완료", "대기" }, Rows(f, 3));
+
+                        // a second click while the new printer's papers still load starts no second run
+                        System.Environment.SetEnvironmentVariable("IZ_TEST_PRINTER_DELAY", "1500");
+                        Gui.Get<ComboBox>(f, "cboPrinter").SelectedIndex = 1;
+                        using (var d = new Dialogs())
+                        {
+                            Gui.Get<RoundButton>(f, "btnGo").PerformClick();
+                            Gui.Get<RoundButton>(f, "btnGo").PerformClick();
+                            await Gui.Until(() => Status(f).StartsWith("PDF 1개 중 1개 출력"), 60);
+                            Assert.Empty(d.Texts);
+                        }
+                        Assert.Equal("RGB", Pdf.Colours(Path.Combine(outDir, "01_10.pdf")));
                     }
                 });
         }
