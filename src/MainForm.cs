@@ -711,10 +711,10 @@ namespace PdfPrint {
             btnReg.Look = on ? ButtonLook.Good : ButtonLook.Normal;
             tip.SetToolTip(btnReg, (on ? "등록되어 있습니다. " : "") + "탐색기에서 PDF를 우클릭하면 [EldeRia 출력]이 나옵니다");
             btnUnreg.Enabled = on && !running;
-            bool on2 = StartMenu.IsRegistered;
-            btnStart.Look = on2 ? ButtonLook.Good : ButtonLook.Normal;
-            tip.SetToolTip(btnStart, (on2 ? "등록되어 있습니다. " : "") + "시작 메뉴 [DraleNex] 폴더에 바로 가기를 만듭니다");
-            btnStartUn.Enabled = on2 && !running;
+            bool startOn = StartMenu.IsRegistered;
+            btnStart.Look = startOn ? ButtonLook.Good : ButtonLook.Normal;
+            tip.SetToolTip(btnStart, (startOn ? "등록되어 있습니다. " : "") + "시작 메뉴 [DraleNex] 폴더에 바로 가기를 만듭니다");
+            btnStartUn.Enabled = startOn && !running;
         }
 
         void DoStoreMenu(bool on) {

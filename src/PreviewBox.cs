@@ -67,11 +67,11 @@ namespace PdfPrint
             var g = e.Graphics;
             g.Clear(BackOf());   /* 부모의 불투명 배경색으로 칠합니다 */
             float k = Ui.K(this);
-            bool cy = info?.Image != null && info.W > info.H;
+            bool landscape = info?.Image != null && info.W > info.H;
             /* 옆으로 놓인 그림은 종이도 옆으로 놓아 맞춥니다 */
             float pw = Math.Min(paper.Width, paper.Height);
             float ph = Math.Max(paper.Width, paper.Height);
-            if (cy) { float t = pw; pw = ph; ph = t; }
+            if (landscape) { float t = pw; pw = ph; ph = t; }
             float margin = 6 * k;
             float size = Math.Min((Width - 2 * margin) / pw, (Height - 2 * margin) / ph);
             if (size <= 0) return;

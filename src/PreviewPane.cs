@@ -233,8 +233,8 @@ namespace PdfPrint
                     path = files[i - 1];
                     /* 앞 파일로 넘어갈 때는 그 파일의 마지막 쪽 — 알고 있으면 그 쪽,
                        모르면 -1(= 마지막 쪽)로 두고 불러온 뒤 정합니다. */
-                    int pb = PagesOf(path);
-                    page = pb > 0 ? pb - 1 : -1;
+                    int prevPages = PagesOf(path);
+                    page = prevPages > 0 ? prevPages - 1 : -1;
                 }
                 else return;
             }

@@ -13,7 +13,7 @@ namespace PdfPrint
     class PrintForm : Form
     {
         const int PvW = 150;
-        const int H0 = 334;
+        const int StartHeight = 334;
         readonly Settings settings;
         readonly List<string> files = new List<string>();
         readonly HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -46,13 +46,13 @@ namespace PdfPrint
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(620, H0);
+            ClientSize = new Size(620, StartHeight);
             BackColor = Color.FromArgb(243, 243, 243);
             TopMost = true;
             Build();
             ResumeLayout(false);
             PerformLayout();
-            Shot.Attach(this, new Size(620, H0));
+            Shot.Attach(this, new Size(620, StartHeight));
             Add(first);
             LoadPrinters();
         }
@@ -135,7 +135,7 @@ namespace PdfPrint
             pickRow.Controls.Add(Cap("용지"), 0, 1);
             pickRow.Controls.Add(cboPaper, 1, 1);
 
-            var row1 = Flow();
+            var copiesRow = Flow();
             numCopies = new NumericUpDown
             {
                 Minimum = 1,
@@ -153,17 +153,17 @@ namespace PdfPrint
                 Margin = new Padding(0, 3, 0, 0),
             };
             tip.SetToolTip(chkCollate, "켜면 1,2,3 → 1,2,3 / 끄면 같은 쪽끼리 1,1,2,2…");
-            row1.Controls.Add(numCopies);
-            row1.Controls.Add(new Label { Text = "부", AutoSize = true, Margin = new Padding(0, 4, 18, 0) });
-            row1.Controls.Add(chkCollate);
+            copiesRow.Controls.Add(numCopies);
+            copiesRow.Controls.Add(new Label { Text = "부", AutoSize = true, Margin = new Padding(0, 4, 18, 0) });
+            copiesRow.Controls.Add(chkCollate);
 
-            var row2 = Flow();
+            var colorRow = Flow();
             rbColor = new RadioButton { Text = "컬러", AutoSize = true, Checked = !settings.Gray, Margin = new Padding(0, 3, 18, 0) };
             rbGray = new RadioButton { Text = "흑백", AutoSize = true, Checked = settings.Gray, Margin = new Padding(0, 3, 0, 0) };
-            row2.Controls.Add(rbColor);
-            row2.Controls.Add(rbGray);
+            colorRow.Controls.Add(rbColor);
+            colorRow.Controls.Add(rbGray);
 
-            var row3 = Flow();
+            var duplexRow = Flow();
             cboDuplex = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
@@ -173,8 +173,8 @@ namespace PdfPrint
             cboDuplex.Items.AddRange(new object[] { "단면", "양면 (긴 쪽으로 넘김)", "양면 (짧은 쪽으로 넘김)" });
             // settings.Duplex must map to 0..2. Any other index throws.
             cboDuplex.SelectedIndex = (int)settings.Duplex;
-            row3.Controls.Add(cboDuplex);
-            row3.Controls.Add(new Label
+            duplexRow.Controls.Add(cboDuplex);
+            duplexRow.Controls.Add(new Label
             {
                 Text = "양면이 안 되는 프린터는 단면",
                 AutoSize = true,
@@ -183,20 +183,20 @@ namespace PdfPrint
                 Margin = new Padding(0, 6, 0, 0),
             });
 
-            var row4 = Flow();
+            var sizeRow = Flow();
             rbFit = new RadioButton { Text = "용지에 맞춤", AutoSize = true, Checked = settings.Fit, Margin = new Padding(0, 3, 18, 0) };
             rbReal = new RadioButton { Text = "실제 크기 (100%)", AutoSize = true, Checked = !settings.Fit, Margin = new Padding(0, 3, 0, 0) };
-            row4.Controls.Add(rbFit);
-            row4.Controls.Add(rbReal);
+            sizeRow.Controls.Add(rbFit);
+            sizeRow.Controls.Add(rbReal);
 
             pickRow.Controls.Add(Cap("매수"), 0, 2);
-            pickRow.Controls.Add(row1, 1, 2);
+            pickRow.Controls.Add(copiesRow, 1, 2);
             pickRow.Controls.Add(Cap("색"), 0, 3);
-            pickRow.Controls.Add(row2, 1, 3);
+            pickRow.Controls.Add(colorRow, 1, 3);
             pickRow.Controls.Add(Cap("양면"), 0, 4);
-            pickRow.Controls.Add(row3, 1, 4);
+            pickRow.Controls.Add(duplexRow, 1, 4);
             pickRow.Controls.Add(Cap("크기"), 0, 5);
-            pickRow.Controls.Add(row4, 1, 5);
+            pickRow.Controls.Add(sizeRow, 1, 5);
 
             rbGray.CheckedChanged += (s, e) => pv?.SetGray(rbGray.Checked);
             rbFit.CheckedChanged += (s, e) => UpdatePreviewPaper();

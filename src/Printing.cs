@@ -301,14 +301,14 @@ namespace PdfPrint
                     int pos = 0, last = seq.First(i => i >= 0);
                     Exception pageError = null;
                     var log = new StringBuilder();
-                    using (var doc2 = new PrintDocument
+                    using (var printDoc = new PrintDocument
                     {
                         DocumentName = docName, PrinterSettings = ps, PrintController = new StandardPrintController()
                     })
                     {
-                        doc2.DefaultPageSettings.Color = !s.Gray;
-                        if (paper != null) doc2.DefaultPageSettings.PaperSize = paper;
-                        doc2.QueryPageSettings += (o, e) =>
+                        printDoc.DefaultPageSettings.Color = !s.Gray;
+                        if (paper != null) printDoc.DefaultPageSettings.PaperSize = paper;
+                        printDoc.QueryPageSettings += (o, e) =>
                         {
                             if (paper != null) e.PageSettings.PaperSize = paper;
                             // A blank back takes the orientation of the page printed just before
@@ -319,7 +319,7 @@ namespace PdfPrint
                             using (var pg = doc.GetPage((uint)pno)) e.PageSettings.Landscape = pg.Size.Width > pg.Size.Height;
                             e.PageSettings.Color = !s.Gray;
                         };
-                        doc2.PrintPage += (o, e) =>
+                        printDoc.PrintPage += (o, e) =>
                         {
                             if (ct.IsCancellationRequested) { e.Cancel = true; e.HasMorePages = false; return; }
                             int i = seq[pos];
@@ -340,7 +340,7 @@ namespace PdfPrint
                             // the number of sheets sent.
                             e.HasMorePages = ++pos < seq.Count;
                         };
-                        doc2.Print();
+                        printDoc.Print();
                     }
                     if (pageError != null) { r.Error = ErrorText(pageError); return r; }
                     if (ct.IsCancellationRequested) { r.Canceled = true; return r; }
@@ -511,11 +511,11 @@ namespace PdfPrint
                     int cols = 0;
                     for (; cols < cw; cols++)
                     {
-                        uint b = s[0], gg = s[1], r = s[2];
+                        uint b = s[0], g = s[1], r = s[2];
                         // These are integer luma weights that sum to 1000, and +500 rounds to
                         // nearest. Example: pure red 255 gives (76245 + 500) / 1000 = 76.
-                        if (gray) { uint y = (r * 299 + gg * 587 + b * 114 + 500) / 1000; r = gg = b = y; }
-                        d[cols] = 0xFF000000u | (r << 16) | (gg << 8) | b;
+                        if (gray) { uint y = (r * 299 + g * 587 + b * 114 + 500) / 1000; r = g = b = y; }
+                        d[cols] = 0xFF000000u | (r << 16) | (g << 8) | b;
                         s += 4;
                     }
                     for (; cols < w; cols++) d[cols] = 0xFFFFFFFFu;
