@@ -69,7 +69,7 @@ namespace PdfPrint {
             }
         }
 
-        public static readonly Color Accent     = Color.FromArgb(0xC4, 0x56, 0x12); // #C4 5612 — PDF 출력 오렌지
+        public static readonly Color Accent     = Color.FromArgb(0xC4, 0x56, 0x12); // #C45612 — PDF 출력 오렌지
         public static readonly Color AccentDark = Color.FromArgb(0x9C, 0x44, 0x0E);
         public static readonly Color Ok  = Color.FromArgb(0x1D, 0x7A, 0x33);
         public static readonly Color Bad = Color.FromArgb(0xB3, 0x26, 0x1E);

@@ -848,7 +848,7 @@ namespace PdfPrint {
                 PrintResult r = await Task.Run(() => Printing.Print(job.Path, printer, snap,
                     string.IsNullOrEmpty(printDir) ? (Func<int, string>)null : k =>
                         Path.Combine(printDir, string.Format("{0:00}_{1}{2}.pdf",
-                            n, Path.GetFileNameWithoutExtension(job.Path), k > 1 ? "_" + k.ToString() : "")),
+                            n, Path.GetFileNameWithoutExtension(job.Path), k > 1 ? "_" + k : "")),
                     prog, cts.Token));
                 if (r.Ok) {
                     job.State = JobState.Done;

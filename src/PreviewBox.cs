@@ -112,8 +112,7 @@ namespace PdfPrint
                     using (var ia = new ImageAttributes())
                     {
                         ia.SetColorMatrix(gray);
-                        var rr = Rectangle.Round(r);
-                        g.DrawImage(info.Image, rr, 0, 0, info.Image.Width, info.Image.Height, GraphicsUnit.Pixel, ia);
+                        g.DrawImage(info.Image, Rectangle.Round(r), 0, 0, info.Image.Width, info.Image.Height, GraphicsUnit.Pixel, ia);
                     }
                 }
                 g.Restore(state);

@@ -260,9 +260,7 @@ namespace PdfPrint
             int pages = PagesOf(path);
             string name = Path.GetFileName(path);
             tip.SetToolTip(nameLabel, name);   // 줄임표로 잘려도 전체 이름을 봅니다
-            int nSkip;
-            HashSet<int> ss;
-            nSkip = skipped.TryGetValue(path, out ss) ? ss.Count : 0;
+            int nSkip = skipped.TryGetValue(path, out HashSet<int> ss) ? ss.Count : 0;
             fileLabel.Text = $"파일 {i + 1} / {files.Count}" + (nSkip > 0 ? $" · 뺀 쪽 {nSkip}개" : "");
             fileLabel.ForeColor = nSkip > 0 ? AppInfo.Accent : AppInfo.Dim;
             PreviewInfo info = null;

@@ -668,9 +668,8 @@ namespace PdfPrint
 
                 var prog = new Progress<PrintProgress>(p => UpdateLabels(p.File, p.Page, p.Pages));
                 UpdateLabels(pdf, 0, 1);
-                CancellationToken token = cts.Token;
                 HashSet<int> skip = pv.SkippedOf(pdf);
-                PrintResult r = await Task.Run(() => Printing.Print(pdf, printer, snap, toFile, prog, token, skip));
+                PrintResult r = await Task.Run(() => Printing.Print(pdf, printer, snap, toFile, prog, cts.Token, skip));
 
                 if (r.Ok)
                 {
@@ -692,7 +691,7 @@ namespace PdfPrint
         /// </summary>
         void FitHeight()
         {
-            var lay = (TableLayoutPanel)hint.Parent;
+            var lay = hint.Parent;
             lay.PerformLayout();
             int needed = lay.GetPreferredSize(new Size(lay.Width, 0)).Height;
             int extra = ClientSize.Height - needed;
@@ -727,7 +726,7 @@ namespace PdfPrint
                     : string.Format("{0}개 중 {1}개를 프린터로 보냈습니다.", total, sent);
                 if (failures.Count > 0)
                 {
-                    failBox.Text = String.Join(Environment.NewLine, failures);
+                    failBox.Text = string.Join(Environment.NewLine, failures);
                     failBox.Visible = true;
                     btnReport.Visible = true;
                     // The failure box needs 96 more logical pixels, scaled to the form's DPI
@@ -753,7 +752,7 @@ namespace PdfPrint
             if (newer != null)
             {
                 updLabel.Text = "새 버전(V" + newer + ")이 있습니다";
-                var lay = (TableLayoutPanel)updRow.Parent;
+                var lay = updRow.Parent;
                 // The label width is limited to the space left beside the button, so long text
                 // wraps instead of widening the fixed-size window. It never goes below 60 px.
                 int avail = lay.ClientSize.Width - lay.Padding.Horizontal - updRow.Margin.Horizontal;

@@ -78,7 +78,7 @@ namespace PdfPrint
         {
             // The delay applies only for values from 1 to 60000 ms. Anything else is ignored.
             if (int.TryParse(Environment.GetEnvironmentVariable("IZ_TEST_PRINTER_DELAY"), out int ms) && ms > 0 && ms <= 60000)
-                System.Threading.Thread.Sleep(ms);
+                Thread.Sleep(ms);
         }
 
         public static string PrinterText(string name)
@@ -413,7 +413,7 @@ namespace PdfPrint
             double sw = draw.Width / dest.Width * page.Size.Width;
             double sh = draw.Height / dest.Height * page.Size.Height;
             // 큰 쪽은 픽셀 수가 지나치게 커지므로 픽셀 상한으로 막는다.
-            double outDpi = 300;
+            double outDpi = AppInfo.Dpi;
             // Draw size is in 1/100 inch. Example: 827 wide at 300 dpi is 2481 px.
             int W = (int)Math.Round(draw.Width / 100.0 * outDpi), H = (int)Math.Round(draw.Height / 100.0 * outDpi);
             if ((long)W * H > PixelsMax)
@@ -442,7 +442,7 @@ namespace PdfPrint
             var bmp = new Bitmap(W, H, PixelFormat.Format32bppRgb);
             // This sets resolution metadata only. DrawImage with a destination rectangle scales
             // the image anyway.
-            bmp.SetResolution(300, 300);
+            bmp.SetResolution(AppInfo.Dpi, AppInfo.Dpi);
             // 출력 픽셀 하나당 소스 크기
             double kx = sw / W, ky = sh / H;
             var data = bmp.LockBits(new Rectangle(0, 0, W, H), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
@@ -502,7 +502,7 @@ namespace PdfPrint
                     // Stride is in bytes and the format is 4 bytes per pixel, so Stride / 4 is the
                     // row pitch in pixels. Adding dx lands on the tile's first pixel in that
                     // destination row.
-                    var d = (uint*)((int*)dst.Scan0 + (long)(dy + row) * dst.Stride / 4 + dx);
+                    var d = (uint*)dst.Scan0 + (long)(dy + row) * dst.Stride / 4 + dx;
                     // Rows the renderer did not deliver are filled opaque white, so short tiles
                     // never leave uninitialised pixels.
                     if (row >= ch) { for (int c = 0; c < w; c++) d[c] = 0xFFFFFFFFu; continue; }
