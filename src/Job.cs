@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using System.IO;
-using System.Drawing.Imaging;
 
 namespace PdfPrint {
     enum JobState { Wait, Running, Done, Failed, Stopped }

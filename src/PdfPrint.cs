@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Drawing.Printing;
-using System.IO;
-using System.Windows.Forms;
 
 namespace PdfPrint
 {
